@@ -96,7 +96,7 @@ namespace CorridorSolids.Civil.Services
                             ranges.Add(new StationRange(br.StartStation, br.EndStation));
                         var alH = AlignmentOf(bl).Handle.ToString();
                         var inner = o.Sections.Where(m => m.AppliesTo(c.Handle.ToString(), alH)).Select(m => m.Station).ToList();
-                        var segs = Segmenter.SplitRegions(ranges, o.Step, inner);
+                        List<(Segment Segment, List<(int Region, double From, double To)> Parts)> segs = Segmenter.SplitRegions(ranges, o.Step, inner);
 
                         jobs.Add(new Job
                         {
