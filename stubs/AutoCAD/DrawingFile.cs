@@ -18,9 +18,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static JsonArray Pts(IEnumerable<Point2d> p) => Arr(p.Select(q => (JsonNode)Nums(q.X, q.Y)));
         private static List<Point2d> Pts(JsonNode n) => n.AsArray().Select(q => new Point2d((double)q[0], (double)q[1])).ToList();
         private static List<string> Strs(JsonNode n) => n.AsArray().Select(q => (string)q).ToList();
+        private static JsonNode Val(object v) => v is string s ? JsonValue.Create(s) : JsonValue.Create(Convert.ToDouble(v));
 
         private static JsonArray Values(IEnumerable<TypedValue> values) =>
-            Arr(values.Select(v => (JsonNode)new JsonArray(v.TypeCode, v.Value is string s ? s : JsonValue.Create(Convert.ToDouble(v.Value)))));
+            Arr(values.Select(v => (JsonNode)new JsonArray(v.TypeCode, Val(v.Value))));
 
         private static IEnumerable<TypedValue> Values(JsonNode n) => n.AsArray().Select(v =>
         {
@@ -52,7 +53,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     ["name"] = d.Name, ["handle"] = d.Definition.Handle.Value, ["description"] = d.Definition.Description,
                     ["properties"] = Arr(d.Definition.Definitions.Select(p => (JsonNode)new JsonObject
                     {
-                        ["name"] = p.Name, ["type"] = p.DataType.ToString(), ["default"] = JsonValue.Create(p.DefaultData),
+                        ["name"] = p.Name, ["type"] = p.DataType.ToString(), ["default"] = Val(p.DefaultData),
                     })),
                 })),
                 ["entities"] = Arr(db.ModelSpace.Entities.Where(e => !e.IsErased).Select(e => (JsonNode)Entity(e))),
@@ -69,7 +70,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 ["propertySets"] = Arr(e.PropertySetIds.Where(i => !i.IsErased).Select(i => (PropertySet)i.Obj).Select(s => (JsonNode)new JsonObject
                 {
                     ["definition"] = s.PropertySetDefinition.Handle.Value,
-                    ["values"] = new JsonObject(s.PropertySetData.Select(d => KeyValuePair.Create(s.PropertyIdToName(d.Id), JsonValue.Create(s.GetAt(d.Id)) as JsonNode))),
+                    ["values"] = new JsonObject(s.PropertySetData.Select(d => KeyValuePair.Create(s.PropertyIdToName(d.Id), Val(s.GetAt(d.Id))))),
                 })),
             };
             switch (e)

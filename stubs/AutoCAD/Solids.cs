@@ -127,22 +127,56 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Triangles from faces given as a count followed by that many vertex indices.</summary>
         public static List<Tri> FromFaces(IList<Point3d> v, Int32Collection faces, bool closed)
         {
-            var tris = new List<Tri>();
-            var edges = new Dictionary<(int, int), int>();
-            for (int i = 0; i < faces.Count; i += faces[i] + 1)
-            {
-                int n = faces[i];
-                for (int k = 0; k < n; k++)
+            var polys = new List<int[]>();
+            for (int i = 0; i < faces.Count; i += faces[i] + 1) polys.Add(faces.Skip(i + 1).Take(faces[i]).ToArray());
+            if (closed) Orient(v, polys);
+            return polys.SelectMany(f => Enumerable.Range(1, f.Length - 2).Select(k => new Tri(v[f[0]], v[f[k]], v[f[k + 1]]))).ToList();
+        }
+
+        /// <summary>
+        /// A solid needs every edge shared by two faces. Its faces are turned to agree with their
+        /// neighbours across each edge, and each part as a whole to face outwards.
+        /// </summary>
+        private static void Orient(IList<Point3d> v, List<int[]> polys)
+        {
+            var uses = new Dictionary<(int, int), List<int>>();
+            for (int f = 0; f < polys.Count; f++)
+                for (int k = 0; k < polys[f].Length; k++)
                 {
-                    var e = (faces[i + 1 + k], faces[i + 1 + (k + 1) % n]);
-                    edges[e] = edges.GetValueOrDefault(e) + 1;
+                    int a = polys[f][k], b = polys[f][(k + 1) % polys[f].Length];
+                    var key = (Math.Min(a, b), Math.Max(a, b));
+                    if (!uses.TryGetValue(key, out var l)) uses[key] = l = new List<int>();
+                    l.Add(f);
                 }
-                for (int k = 1; k + 1 < n; k++) tris.Add(new Tri(v[faces[i + 1]], v[faces[i + 1 + k]], v[faces[i + 2 + k]]));
+            if (uses.Values.Any(l => l.Count != 2)) throw new Exception(ErrorStatus.InvalidInput, "Сеть не замкнута.");
+            bool Has(int[] p, int a, int b) => Enumerable.Range(0, p.Length).Any(k => p[k] == a && p[(k + 1) % p.Length] == b);
+            var done = new bool[polys.Count];
+            for (int s = 0; s < polys.Count; s++)
+            {
+                if (done[s]) continue;
+                var part = new List<int>();
+                var queue = new Queue<int>();
+                queue.Enqueue(s);
+                done[s] = true;
+                while (queue.Count > 0)
+                {
+                    int f = queue.Dequeue();
+                    part.Add(f);
+                    for (int k = 0; k < polys[f].Length; k++)
+                    {
+                        int a = polys[f][k], b = polys[f][(k + 1) % polys[f].Length];
+                        foreach (var g in uses[(Math.Min(a, b), Math.Max(a, b))].Where(g => !done[g]))
+                        {
+                            if (Has(polys[g], a, b)) Array.Reverse(polys[g]);
+                            done[g] = true;
+                            queue.Enqueue(g);
+                        }
+                    }
+                }
+                var tris = part.SelectMany(f => Enumerable.Range(1, polys[f].Length - 2)
+                    .Select(k => new Tri(v[polys[f][0]], v[polys[f][k]], v[polys[f][k + 1]]))).ToList();
+                if (Mass(tris).Volume < 0) foreach (var f in part) Array.Reverse(polys[f]);
             }
-            // A solid needs every edge met once in each direction.
-            if (closed && edges.Any(e => edges.GetValueOrDefault((e.Key.Item2, e.Key.Item1)) != e.Value))
-                throw new Exception(ErrorStatus.InvalidInput, "Сеть не замкнута.");
-            return tris;
         }
     }
 
