@@ -81,11 +81,7 @@ internal sealed class HttpLicenseTransport : ILicenseTransport
             throw new InvalidOperationException(
                 $"Адрес сервера лицензий не задан (переменная окружения {ServerVariable}).");
         // The paths are relative, so the base address must end with a slash to keep its own path.
-        if (!Uri.TryCreate(server.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var baseUri))
-            throw new InvalidOperationException(
-                $"Неверный адрес сервера лицензий в переменной окружения {ServerVariable}: «{server}».");
-
-        using var response = await Client.PostAsJsonAsync(new Uri(baseUri, path), request);
+        using var response = await Client.PostAsJsonAsync(new Uri(new Uri(server.Trim().TrimEnd('/') + "/"), path), request);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<LicenseResponse>()
             ?? throw new InvalidOperationException("Сервер лицензий прислал пустой ответ.");
