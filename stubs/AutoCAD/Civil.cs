@@ -155,28 +155,25 @@ namespace Autodesk.Civil.DatabaseServices
             var def = CorridorExport.Definition(db);
             foreach (var code in p.IncludedCodes ?? Enumerable.Empty<string>())
             {
-                if (p.ExportShapes)
+                // The k-th shape or link of the code at every station, until no station has one.
+                void Each(Func<AppliedAssembly, int, List<Point2d>> get, Func<List<List<Point2d>>, Entity> make)
+                {
                     for (int k = 0; ; k++)
                     {
-                        var secs = at.Select(s => Section(asm, s, a => a.ShapeOutline(code, k))).ToList();
+                        var secs = at.Select(s => Section(asm, s, a => get(a, k))).ToList();
                         if (secs.All(x => x == null)) break;
                         if (secs.Any(x => x == null)) continue;
-                        Add(db, ids, def, new Solid3d { Mesh = Tube(secs, at) }, code, secs, from, to);
+                        Add(db, ids, def, make(secs), code, secs, from, to);
                     }
-                if (p.ExportLinks)
-                    for (int k = 0; ; k++)
-                    {
-                        var secs = at.Select(s => Section(asm, s, a => a.LinkPoints(code, k))).ToList();
-                        if (secs.All(x => x == null)) break;
-                        if (secs.Any(x => x == null)) continue;
-                        Add(db, ids, def, new Surface { Mesh = Ribbon(secs, at) }, code, secs, from, to);
-                    }
+                }
+                if (p.ExportShapes) Each((a, k) => a.ShapeOutline(code, k), secs => new Solid3d { Mesh = Tube(secs, at) });
+                if (p.ExportLinks) Each((a, k) => a.LinkPoints(code, k), secs => new Surface { Mesh = Ribbon(secs, at) });
             }
             return ids;
         }
 
-        private void Add(Database db, ObjectIdCollection ids, ObjectId def, Entity e, string code,
-                         List<List<Point2d>> secs, double from, double to)
+        private static void Add(Database db, ObjectIdCollection ids, ObjectId def, Entity e, string code,
+                                List<List<Point2d>> secs, double from, double to)
         {
             e.SetDatabaseDefaults(db);
             ids.Add(db.ModelSpace.AppendEntity(e));
