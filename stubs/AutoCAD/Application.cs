@@ -122,14 +122,12 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public sealed class PromptPointOptions
     {
-        public PromptPointOptions(string message) { Message = message; }
-        public string Message { get; }
+        public PromptPointOptions(string message) { }
         public bool AllowNone { get; set; }
     }
 
     public sealed class SelectionFilter
     {
-        public SelectionFilter(TypedValue[] filter) { Filter = filter; }
-        public TypedValue[] Filter { get; }
+        public SelectionFilter(TypedValue[] filter) { }
     }
 }

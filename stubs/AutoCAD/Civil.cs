@@ -64,7 +64,6 @@ namespace Autodesk.Civil.DatabaseServices
     /// <summary>(station, elevation) points, linear between them.</summary>
     public sealed class Profile : Entity
     {
-        public string Name { get; set; }
         public List<Point2d> Points { get; set; } = new();
 
         public double ElevationAt(double station)

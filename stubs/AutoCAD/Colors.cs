@@ -1,7 +1,7 @@
 // Plain stand-in for the CAD host's colours: an ACI index and its method.
 namespace Autodesk.AutoCAD.Colors
 {
-    public enum ColorMethod { ByLayer = 192, ByBlock = 193, ByAci = 195 }
+    public enum ColorMethod { ByAci = 195 }
 
     public sealed class Color
     {

@@ -7,7 +7,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
     public enum UnitsValue { Undefined = 0, Millimeters = 4, Meters = 6 }
     public enum MeasurementValue { English, Metric }
     public enum DwgVersion { Current, AC1032 }
@@ -15,8 +15,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum DxfCode
     {
-        Start = 0, Text = 1, Real = 40, Int16 = 70, Int32 = 90,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataReal = 1040,
+        Start = 0, Text = 1, Real = 40, Int16 = 70,
+        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001,
     }
 
     public readonly struct Handle
@@ -279,9 +279,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(obj, true);
             return obj;
         }
-
-        public ObjectId GetObjectId(bool createIfNotFound, Handle handle, int reserved) =>
-            Objects.TryGetValue(handle.Value, out var o) ? o.ObjectId : throw new Exception(ErrorStatus.KeyNotFound);
 
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {

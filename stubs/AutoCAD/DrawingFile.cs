@@ -28,8 +28,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             int code = (int)v[0];
             if (v[1].GetValueKind() == JsonValueKind.String) return new TypedValue(code, (string)v[1]);
             double d = (double)v[1];
-            // Group codes 60–79 and 1070 hold 16-bit integers, 90–99 and 1071 32-bit ones.
-            return new TypedValue(code, code is >= 60 and <= 79 or 1070 ? (short)d : code is >= 90 and <= 99 or 1071 ? (int)d : d);
+            // Group codes 60–79 hold 16-bit integers; the other numbers are reals.
+            return new TypedValue(code, code is >= 60 and <= 79 ? (short)d : d);
         });
 
         public static void Write(Database db, string path)
@@ -82,7 +82,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     o["name"] = a.Name; o["start"] = a.StartingStation; o["vertices"] = Pts(a.Vertices);
                     break;
                 case Profile p:
-                    o["name"] = p.Name; o["points"] = Pts(p.Points);
+                    o["points"] = Pts(p.Points);
                     break;
                 case Corridor c:
                     o["name"] = c.Name;
@@ -165,7 +165,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     "Solid3d" => new Solid3d { Mesh = Mesh(n) },
                     "Surface" => new Surface { Mesh = Mesh(n) },
                     "Alignment" => new Alignment { Name = (string)n["name"], StartingStation = (double)n["start"], Vertices = Pts(n["vertices"]) },
-                    "Profile" => new Profile { Name = (string)n["name"], Points = Pts(n["points"]) },
+                    "Profile" => new Profile { Points = Pts(n["points"]) },
                     "Corridor" => Corridor(db, n),
                     var t => throw new InvalidDataException("Неизвестный тип объекта: " + t),
                 };

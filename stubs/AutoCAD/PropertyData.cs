@@ -6,7 +6,7 @@ using Exception = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.Aec.PropertyData
 {
-    public enum DataType { Integer, Real, Text, TrueFalse }
+    public enum DataType { Real, Text }
 }
 
 namespace Autodesk.Aec.PropertyData.DatabaseServices

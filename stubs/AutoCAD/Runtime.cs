@@ -7,8 +7,7 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2 }
+    public enum CommandFlags { Modal = 0 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
@@ -36,7 +35,6 @@ namespace Autodesk.AutoCAD.Runtime
     {
         internal RXClass(Type type) { Type = type; }
         internal Type Type { get; }
-        public string Name => Type.Name;
         public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
     }
 
@@ -46,12 +44,11 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     /// <summary>The host's progress bar; here it shows nothing.</summary>
-    public sealed class ProgressMeter : IDisposable
+    public sealed class ProgressMeter
     {
         public void SetLimit(int max) { }
         public void Start(string text) { }
         public void MeterProgress() { }
         public void Stop() { }
-        public void Dispose() { }
     }
 }

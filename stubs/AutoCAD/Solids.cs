@@ -312,22 +312,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<Point2d> _v = new();
         public int NumberOfVertices => _v.Count;
         public bool Closed { get; set; }
-        internal Matrix3d Transform { get; private set; } = Matrix3d.Identity;
         public void AddVertexAt(int index, Point2d point, double bulge, double startWidth, double endWidth) => _v.Insert(index, point);
         public Point2d GetPoint2dAt(int index) => _v[index];
         public void RemoveVertexAt(int index) => _v.RemoveAt(index);
-        public void TransformBy(Matrix3d transform) => Transform = transform;
+        /// <summary>The stand-in builds no lofts, so the outline's placement is not kept.</summary>
+        public void TransformBy(Matrix3d transform) { }
     }
 
-    public sealed class LoftOptions
-    {
-        public bool Ruled { get; internal set; }
-    }
+    public sealed class LoftOptions { }
 
     public sealed class LoftOptionsBuilder
     {
         public bool Ruled { get; set; }
-        public LoftOptions ToLoftOptions() => new() { Ruled = Ruled };
+        public LoftOptions ToLoftOptions() => new();
     }
 }
 

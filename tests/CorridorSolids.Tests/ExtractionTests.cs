@@ -48,7 +48,7 @@ public class ExtractionTests
         {
             var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
             var al = new Alignment { Name = "Ось", Vertices = alignment };
-            var pr = new Profile { Name = "Проектный", Points = { new(0, 100), new(200, 100) } };
+            var pr = new Profile { Points = { new(0, 100), new(200, 100) } };
             ms.AppendEntity(al);
             ms.AppendEntity(pr);
             for (int c = 0; c < corridors.Length; c++)
