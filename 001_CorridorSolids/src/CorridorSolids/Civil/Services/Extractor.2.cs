@@ -329,7 +329,7 @@ namespace CorridorSolids.Civil.Services
                     else
                     {
                         var surface = AsSurface(e, x);
-                        if (surface == null) { failed.Add(tag); continue; }
+                        if (surface == null) { e.Erase(); failed.Add(tag); continue; }
                         slices = SliceSurface(surface, x, out ok);
                     }
                     if (!ok)
@@ -885,11 +885,10 @@ namespace CorridorSolids.Civil.Services
                 else extra.Add(new Built { E = p, Seg = bb.Seg, Region = bb.Region, Code = bb.Code, Side = bb.Side, Solid = true });
             }
             b.Erase();
-            // When nothing was split off, the second record points at the united body and is
-            // dropped from the group.
+            // When nothing was split off, the united body stays with the first record; the second
+            // keeps its erased body and is dropped from the group.
             if (first)
             {
-                bb.E = a;
                 return true;
             }
             return false;
@@ -1636,9 +1635,10 @@ namespace CorridorSolids.Civil.Services
                 pb?.Dispose();
                 return null;
             }
+            Solid3d solid = null;
             try
             {
-                var solid = new Solid3d();
+                solid = new Solid3d();
                 var opts = new LoftOptionsBuilder { Ruled = true }.ToLoftOptions();
                 solid.CreateLoftedSolid(new Entity[] { pa, pb }, new Entity[0], null, opts);
                 if (!Sound(solid))
@@ -1652,6 +1652,7 @@ namespace CorridorSolids.Civil.Services
             }
             catch (System.Exception e)
             {
+                solid?.Dispose();
                 Trace?.Invoke("  лофт не построен: " + e.Message);
                 return null;
             }
