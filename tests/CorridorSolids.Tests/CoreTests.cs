@@ -60,8 +60,8 @@ public class CoreTests
         var regions = new[] { new StationRange(100, 70), new StationRange(0, 25), new StationRange(10, 30) };
         var r = Segmenter.SplitRegions(regions, 20);
 
-        Assert.Equal("0-20 20-40 60-80 80-100", Pieces(r.Select(x => x.piece)));
-        string Slices(int i) => string.Join(" ", r[i].slices.Select(s => $"{s.region}:{s.a}-{s.b}"));
+        Assert.Equal("0-20 20-40 60-80 80-100", Pieces(r.Select(x => x.Segment)));
+        string Slices(int i) => string.Join(" ", r[i].Parts.Select(s => $"{s.Region}:{s.From}-{s.To}"));
         Assert.Equal("1:0-20 2:10-20", Slices(0));
         Assert.Equal("1:20-25 2:20-30", Slices(1));
         Assert.Equal("0:70-80", Slices(2));

@@ -84,7 +84,7 @@ namespace CorridorSolids.Core
         /// Разбить несколько перекрывающихся участков на общую сетку.
         /// Каждый кусок получает индексы участков, которым он принадлежит.
         /// </summary>
-        public static List<(Segment piece, List<(int region, double a, double b)> slices)>
+        public static List<(Segment Segment, List<(int Region, double From, double To)> Parts)>
             SplitRegions(IList<StationRange> regions, double step, IEnumerable<double> extra = null)
         {
             var result = new List<(Segment, List<(int, double, double)>)>();

@@ -36,6 +36,6 @@ public sealed class ExtractResult
     public readonly SortedDictionary<string, double> LinkAreaByCode =
         new(StringComparer.CurrentCultureIgnoreCase);
     /// <summary>Объём тел по сегменту: ключ (пикет, код).</summary>
-    public readonly Dictionary<(double Pk, string Seg), double> VolumeBySegment =
+    public readonly Dictionary<(double Pk, string Code), double> VolumeBySegment =
         new();
 }

@@ -1042,7 +1042,7 @@ namespace CorridorSolids.Civil.Services
         }
 
         /// <summary>Пикет совпадает с сечением с допуском Tol; иначе — сечение слева и доля до следующего.</summary>
-        private static (int Radius, double T) Locate(double[] sts, double s)
+        private static (int Index, double T) Locate(double[] sts, double s)
         {
             // A match within Tol returns t = 0. Otherwise it returns the left station and the
             // fraction towards the next: stations 0, 10 and 20 with s = 15 give (1, 0.5). Stations
@@ -1055,7 +1055,7 @@ namespace CorridorSolids.Civil.Services
         }
 
         /// <param name="where">Каждой отметке участка — опорная станция и доля до следующей.</param>
-        private static List<List<Sec>> Chains((int Assembly, int Index, string Code) key, List<(int Radius, double T)> where,
+        private static List<List<Sec>> Chains((int Side, int Index, string Code) key, List<(int Index, double T)> where,
                                               Func<int, StationSecs> at, bool shape)
         {
             var res = new List<List<Sec>>();
@@ -1355,8 +1355,8 @@ namespace CorridorSolids.Civil.Services
             try { sas = aa.GetAppliedSubassemblies(); }
             catch (System.Exception) { return ss; }
 
-            var shapeList = new List<(int Asm, string Code, Sec Sec, double Min, double Max)>();
-            var linkList = new List<(int Asm, string Code, Sec Sec, double Min, double Max)>();
+            var shapeList = new List<(int Side, string Code, Sec Sec, double Min, double Max)>();
+            var linkList = new List<(int Side, string Code, Sec Sec, double Min, double Max)>();
 
             foreach (AppliedSubassembly sa in sas)
             {
@@ -1398,26 +1398,26 @@ namespace CorridorSolids.Civil.Services
                 }
             }
 
-            foreach (var assembly in shapeList.GroupBy(q => (q.Asm, q.Code)))
+            foreach (var group in shapeList.GroupBy(q => (q.Side, q.Code)))
             {
                 var i = 0;
-                foreach (var s in assembly.OrderBy(q => q.Min).ThenBy(q => q.Max))
-                    ss.Shapes[(s.Asm, i++, s.Code)] = s.Sec;
+                foreach (var s in group.OrderBy(q => q.Min).ThenBy(q => q.Max))
+                    ss.Shapes[(s.Side, i++, s.Code)] = s.Sec;
             }
-            foreach (var assembly in linkList.GroupBy(q => (q.Asm, q.Code)))
+            foreach (var group in linkList.GroupBy(q => (q.Side, q.Code)))
             {
                 var i = 0;
-                foreach (var s in assembly.OrderBy(q => q.Min).ThenBy(q => q.Max))
-                    ss.Links[(s.Asm, i++, s.Code)] = s.Sec;
+                foreach (var s in group.OrderBy(q => q.Min).ThenBy(q => q.Max))
+                    ss.Links[(s.Side, i++, s.Code)] = s.Sec;
             }
             return ss;
         }
 
-        private static (int Asm, string Code, Sec Sec, double Min, double Max) Tagged(string code, Sec s)
+        private static (int Side, string Code, Sec Sec, double Min, double Max) Tagged(string code, Sec s)
         {
             var cx = s.P.Average(q => q.X);
             var cy = s.P.Average(q => q.Y);
-            // Asm 0 is left of the baseline and 1 is right. Sections of one side and code are
+            // Side 0 is left of the baseline and 1 is right. Sections of one side and code are
             // numbered by distance from the baseline and then by elevation, both rounded to the
             // millimetre. Keys therefore match between stations as long as that order holds.
             return (cx < 0 ? 0 : 1, code, s, Math.Round(Math.Abs(cx), 3), Math.Round(cy, 3));
@@ -1739,7 +1739,7 @@ namespace CorridorSolids.Civil.Services
             public void Cap(Sec s, bool forward)
             {
                 var idx = new List<int>();
-                var opts = new List<Point2d>();
+                var xy = new List<Point2d>();
                 for (var i = 0; i < s.W.Length; i++)
                 {
                     var j = V(s.W[i]);
@@ -1747,11 +1747,11 @@ namespace CorridorSolids.Civil.Services
                     // removed, before ear clipping on offset/elevation coordinates.
                     if (idx.Count > 0 && idx[idx.Count - 1] == j) continue;
                     idx.Add(j);
-                    opts.Add(s.P[i]);
+                    xy.Add(s.P[i]);
                 }
-                if (idx.Count > 1 && idx[0] == idx[idx.Count - 1]) { idx.RemoveAt(idx.Count - 1); opts.RemoveAt(opts.Count - 1); }
+                if (idx.Count > 1 && idx[0] == idx[idx.Count - 1]) { idx.RemoveAt(idx.Count - 1); xy.RemoveAt(xy.Count - 1); }
 
-                foreach (var (a, b, c) in Triangulation.EarClip(opts.Select(q => (q.X, q.Y)).ToList()))
+                foreach (var (a, b, c) in Triangulation.EarClip(xy.Select(q => (q.X, q.Y)).ToList()))
                 {
                     if (forward) Tri(idx[a], idx[b], idx[c]);
                     else Tri(idx[a], idx[c], idx[b]);
@@ -2033,18 +2033,18 @@ namespace CorridorSolids.Civil.Services
             var where = cut.Select(s => Locate(sts, s)).ToList();
 
             // ключи фигур и связей со всех сечений куска; фигуры и связи собираются раздельно
-            var polyShapes = new HashSet<(int, int, string)>();
-            var polyLinks = new HashSet<(int, int, string)>();
+            var shapeKeys = new HashSet<(int, int, string)>();
+            var linkKeys = new HashSet<(int, int, string)>();
             foreach (var (k, t) in where)
             {
-                foreach (var key in at(k).Shapes.Keys) polyShapes.Add(key);
-                foreach (var key in at(k).Links.Keys) polyLinks.Add(key);
+                foreach (var key in at(k).Shapes.Keys) shapeKeys.Add(key);
+                foreach (var key in at(k).Links.Keys) linkKeys.Add(key);
                 // Keys at the next station are collected too, because interpolated ends read both
                 // stations.
-                if (t > 0) { foreach (var key in at(k + 1).Shapes.Keys) polyShapes.Add(key); foreach (var key in at(k + 1).Links.Keys) polyLinks.Add(key); }
+                if (t > 0) { foreach (var key in at(k + 1).Shapes.Keys) shapeKeys.Add(key); foreach (var key in at(k + 1).Links.Keys) linkKeys.Add(key); }
             }
             var chains = new Dictionary<string, List<List<Sec>>>();
-            foreach (var key in polyShapes)
+            foreach (var key in shapeKeys)
                 foreach (var ch in Chains(key, where, at, true))
                 {
                     if (!chains.TryGetValue(key.Item3, out var byCode)) chains[key.Item3] = byCode = new List<List<Sec>>();
@@ -2100,7 +2100,7 @@ namespace CorridorSolids.Civil.Services
             }
 
             // связи: одна сетка на участок, код и сторону
-            foreach (var key in polyLinks)
+            foreach (var key in linkKeys)
                 foreach (var ch in Chains(key, where, at, false))
                 {
                     var lk = (si, key.Item3, ch[0].Side);
