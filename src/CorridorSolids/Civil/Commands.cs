@@ -29,7 +29,7 @@ namespace CorridorSolids.Civil
             var db = doc.Database;
             var ed = doc.Editor;
 
-            var items = new List<CorridorItem>();
+            List<CorridorItem> items;
             using (var tr = db.TransactionManager.StartOpenCloseTransaction())
             {
                 items = Extractor.AllCorridors(db, tr)

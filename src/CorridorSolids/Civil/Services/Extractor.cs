@@ -211,7 +211,6 @@ namespace CorridorSolids.Civil.Services
                 // serving both. Otherwise the target transaction commits first and the source
                 // transaction after it.
                 var ttr = ttrW ?? str;
-                var tdb = target;
                 var corridor = (Corridor)str.GetObject(job.Corridor, OpenMode.ForRead);
                 var bl = corridor.Baselines[job.Baseline];
                 Alignment al = null;
@@ -225,7 +224,7 @@ namespace CorridorSolids.Civil.Services
                 if (al == null)
                     Trace?.Invoke(job.CorridorName + " | " + job.BaselineName + ": базовая линия без трассы — нарезка средствами Civil 3D");
                 var regions = bl.BaselineRegions.Cast<BaselineRegion>().ToList();
-                var ms = (BlockTableRecord)ttr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(tdb), OpenMode.ForWrite);
+                var ms = (BlockTableRecord)ttr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(target), OpenMode.ForWrite);
 
                 var shapeCodes = o.Shapes ? Codes(corridor.GetShapeCodes()) : new string[0];
                 var linkCodes = o.Links ? Codes(corridor.GetLinkCodes()) : new string[0];
@@ -236,15 +235,15 @@ namespace CorridorSolids.Civil.Services
                     var region = regions[ri];
                     var rs = Math.Min(region.StartStation, region.EndStation);
                     var re = Math.Max(region.StartStation, region.EndStation);
-                    if (re - rs > 1e-4)
+                    if (re - rs > Segmenter.MinLength)
                     {
                         // Only cuts at least 0.1 mm inside both region ends are applied.
-                        var cuts = job.Cuts.Where(x => x > rs + 1e-4 && x < re - 1e-4).ToList();
+                        var cuts = job.Cuts.Where(x => x > rs + Segmenter.MinLength && x < re - Segmenter.MinLength).ToList();
                         // A region with no inner cuts is always taken whole. With cuts, slicing
                         // needs an alignment and no more than MaxTurnDeg of total turning across
                         // the region; otherwise the whole region is extracted per segment.
                         var sliceable = cuts.Count == 0 || (al != null && Turn(al, rs, re) <= MaxTurnDeg);
-                        var ctx = new RegionCtx { Job = job, Region = region, Index = ri, Start = rs, End = re, Cuts = cuts, Al = al, Ms = ms, Tr = ttr, Db = tdb, Log = log, Res = res };
+                        var ctx = new RegionCtx { Job = job, Region = region, Index = ri, Start = rs, End = re, Cuts = cuts, Al = al, Ms = ms, Tr = ttr, Db = target, Log = log, Res = res };
 
                         if (shapeCodes.Length > 0) Region(ctx, shapeCodes, true, sliceable, built);
                         if (linkCodes.Length > 0) Region(ctx, linkCodes, false, sliceable, built);
@@ -262,7 +261,7 @@ namespace CorridorSolids.Civil.Services
                     var ls = grp.ToList();
                     MergeTouching(ls, ms, ttr, extra);
                     built.AddRange(extra);
-                    var st = job.Segments[grp.Key.Item1].Segment;
+                    var st = job.Segments[grp.Key.Seg].Segment;
                     // A united solid can span several pieces, so every surviving solid of the
                     // group gets the full segment's stations instead of its piece limits.
                     foreach (var x in ls.Concat(extra))
@@ -887,11 +886,7 @@ namespace CorridorSolids.Civil.Services
             b.Erase();
             // When nothing was split off, the united body stays with the first record; the second
             // keeps its erased body and is dropped from the group.
-            if (first)
-            {
-                return true;
-            }
-            return false;
+            return first;
         }
 
         private static void ReplaceWith(Built bt, Solid3d copy, BlockTableRecord ms, Transaction tr)
@@ -1927,11 +1922,10 @@ namespace CorridorSolids.Civil.Services
             using (var ttrW = sameDb ? null : target.TransactionManager.StartTransaction())
             {
                 var ttr = ttrW ?? str;
-                var tdb = target;
                 var corridor = (Corridor)str.GetObject(job.Corridor, OpenMode.ForRead);
                 var bl = corridor.Baselines[job.Baseline];
                 var regions = bl.BaselineRegions.Cast<BaselineRegion>().ToList();
-                var ms = (BlockTableRecord)ttr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(tdb), OpenMode.ForWrite);
+                var ms = (BlockTableRecord)ttr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(target), OpenMode.ForWrite);
                 // These are reset for each baseline because World reads them through static
                 // fields, not through the job.
                 _al = null;
@@ -1980,7 +1974,7 @@ namespace CorridorSolids.Civil.Services
                         }
                         for (var si = 0; si < job.Segments.Count; si++)
                             foreach (var p in job.Segments[si].Parts.Where(pp => pp.Region == ri))
-                                BuildPart(si, ri, p.From, p.To, sts, S, ms, ttr, tdb, built, linkMeshes);
+                                BuildPart(si, ri, p.From, p.To, sts, S, ms, ttr, target, built, linkMeshes);
                     }
                     pm.MeterProgress();
                 }
@@ -1990,7 +1984,7 @@ namespace CorridorSolids.Civil.Services
                 {
                     var surface = kv.Value.ToSurface();
                     if (surface == null) { Stats.MeshFails++; continue; }
-                    surface.SetDatabaseDefaults(tdb);
+                    surface.SetDatabaseDefaults(target);
                     ms.AppendEntity(surface);
                     ttr.AddNewlyCreatedDBObject(surface, true);
                     built.Add(new Built { E = surface, Seg = kv.Key.Item1, Region = -1, Code = kv.Key.Item2,
