@@ -80,7 +80,7 @@ public sealed class ExtractViewModel : ObservableObject
     private string _scope = "";
     public string SectionScope { get => _scope; set => Set(ref _scope, value ?? ""); }
 
-    // -------------------------------------------------------- поперечники (§5.7)
+    // -------------------------------------------------------- поперечники
     public ObservableCollection<SectionItem> Sections { get; } = new();
     public bool HasSections => Sections.Count > 0;
 
@@ -198,7 +198,7 @@ public sealed class ExtractViewModel : ObservableObject
             System.Globalization.CultureInfo.InvariantCulture, out var v)
         ? v : double.NaN;
 
-    /// <summary>Как будут обрезаны участки — видно сразу, не после расчёта (§2.1).</summary>
+    /// <summary>Как будут обрезаны участки — видно сразу, не после расчёта.</summary>
     public string? StepHint
     {
         get
